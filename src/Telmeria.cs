@@ -95,6 +95,7 @@ namespace MileTor
             catch (Exception e)
             {
                 Console.WriteLine("Error launching web view: " + e.Message);
+                WebViewProcess = null;
             }    
 
             isInitialized = true;
