@@ -82,7 +82,7 @@ namespace MileTor
                 UseShellExecute = false,
                 CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Hidden,
-                Arguments = hash + " " + timestamp + " " + configPath  
+                Arguments = hash + " " + timestamp + " \"" + configPath + "\""  
             };
 
             // A launch failure only reaches the console; isInitialized is still set, so another

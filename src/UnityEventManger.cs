@@ -52,6 +52,8 @@ namespace MileTor
 
         public static void AddEvent(string name, string data)
         {
+            // Held from the read to the write; Initialize takes it once more inside.
+            FileMutex.WaitOne();
             Initialize();
 
             JObject newEvent = new JObject
@@ -77,6 +79,8 @@ namespace MileTor
             {
                 FileMutex.ReleaseMutex();
             }
+
+            FileMutex.ReleaseMutex();
         }
     }
 }

@@ -55,8 +55,9 @@ namespace MileTor
                 return;
             }
     
-            Initialize();
+            // Held from the read to the write; Initialize takes it once more inside.
             FileMutex.WaitOne();
+            Initialize();
     
             // Events are taken from the end of the array until it is empty.
             while (Events != null && Events.Count > 0)

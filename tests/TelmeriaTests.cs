@@ -22,8 +22,9 @@ namespace MileTor.Tests
 
         static TelmeriaTests()
         {
-            // .NET answers "" for ApplicationData unless this folder exists.
-            string root = Directory.CreateTempSubdirectory("telmeria").FullName;
+            // .NET answers "" for ApplicationData unless this folder exists; its name holds a space,
+            // as a user's profile path may.
+            string root = Directory.CreateTempSubdirectory("telmeria ").FullName;
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
             StreamingAssets = Path.Combine(root, "StreamingAssets");
             SupportExe = Path.Combine(StreamingAssets, "Executables", "Telmeria", "Support.exe");
@@ -33,13 +34,13 @@ namespace MileTor.Tests
         }
 
         /// <summary>
-        /// Writes Support.exe as a script that records its process id and arguments, then waits to
-        /// be killed; an earlier test's record is dropped.
+        /// Writes Support.exe as a script that records its process id and arguments a line each, then
+        /// waits to be killed; an earlier test's record is dropped.
         /// </summary>
         public TelmeriaTests()
         {
             File.Delete(SupportExe + ".run");
-            File.WriteAllText(SupportExe, "#!/bin/sh\necho $$ \"$@\" > \"$0.run\"\nexec sleep 60\n");
+            File.WriteAllText(SupportExe, "#!/bin/sh\nprintf '%s\\n' $$ \"$@\" > \"$0.run\"\nexec sleep 60\n");
             File.SetUnixFileMode(SupportExe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         }
 
@@ -65,7 +66,7 @@ namespace MileTor.Tests
                 Thread.Sleep(50);
             }
 
-            string[] fields = File.ReadAllText(run).Trim().Split(' ');
+            string[] fields = File.ReadAllText(run).Trim().Split('\n');
             File.Delete(run);
             return fields;
         }

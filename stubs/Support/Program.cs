@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -14,12 +13,12 @@ namespace MileTor.Support
     static class Program
     {
         /// <summary>
-        /// Arguments: hash, timestamp and the config path, which may hold spaces.
+        /// Arguments: hash, timestamp and the config path.
         /// </summary>
         static int Main(string[] args)
         {
             string timestamp = args[1];
-            string configPath = string.Join(" ", args.Skip(2));
+            string configPath = args[2];
 
             using (HMACSHA256 hmac = new HMACSHA256(Encoding.UTF8.GetBytes("Telmeria")))
             {
