@@ -123,14 +123,14 @@ namespace MileTor
             Utilities.Log("Hiding Widget");
 
             // Show and Hide only append an event with the fixed payload "OptionalData".
-            UnityEventManger.AddEvent(EventConstants.HIDE_EVENT, "OptionalData");
+            UnityEventManager.AddEvent(EventConstants.HIDE_EVENT, "OptionalData");
         }
 
         public static void Show()
         {
             Utilities.Log("Showing Widget");
 
-            UnityEventManger.AddEvent(EventConstants.SHOW_EVENT, "OptionalData");
+            UnityEventManager.AddEvent(EventConstants.SHOW_EVENT, "OptionalData");
         }
 
 

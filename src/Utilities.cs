@@ -83,7 +83,7 @@ namespace MileTor
         {
             if (Utilities.isLoggingEnabled)
             {
-                UnityEventManger.AddEvent(EventConstants.LOG_EVENT, message);
+                UnityEventManager.AddEvent(EventConstants.LOG_EVENT, message);
             }
         }
 

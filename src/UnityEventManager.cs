@@ -9,7 +9,7 @@ namespace MileTor
     /// Keeps game-to-window events in unity2webevents.json, newest first, with file access guarded
     /// by a system-wide named mutex.
     /// </summary>
-    class UnityEventManger
+    class UnityEventManager
     {
         private static JArray Events = new JArray();
         private static readonly Mutex FileMutex = new Mutex(false, "Global\\UnityEventsFileMutex");
