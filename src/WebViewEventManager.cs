@@ -73,9 +73,7 @@ namespace MileTor
             }
 
             // Overwrites the file with an empty array while the mutex is held.
-            string str = "[]";
-    
-            File.WriteAllText(eventsJsonPath, str);
+            File.WriteAllText(eventsJsonPath, "[]");
     
             FileMutex.ReleaseMutex();
         }
